@@ -27,7 +27,7 @@ namespace Core.Shared.Utilities.Browse;
 /// One node of the browse tree; children load lazily in the background on first access to Children,
 /// and selection, sorting and previews cascade down from the node where they change.
 /// </summary>
-public sealed class BrowseItemViewModel : ViewModelBase, Interfaces.Models.IHierarchical
+public sealed class BrowseItemViewModel : ViewModelBase, Core.Shared.Interfaces.Models.IHierarchical
 {
     #region Constructors
 
@@ -285,34 +285,34 @@ public sealed class BrowseItemViewModel : ViewModelBase, Interfaces.Models.IHier
     /// </summary>
     public bool CanExtract => IsFile && Dependencies.FileRepository.IsArchive;
 
-    public Interfaces.Models.IHierarchical HierarchicalItf => this;
+    public Core.Shared.Interfaces.Models.IHierarchical HierarchicalItf => this;
 
-    bool Interfaces.Models.IHierarchical.IsEmpty => base.IsEmpty;
+    bool Core.Shared.Interfaces.Models.IHierarchical.IsEmpty => base.IsEmpty;
 
-    IList<Interfaces.Models.IHierarchical> Interfaces.Models.IHierarchical.Items
+    IList<Core.Shared.Interfaces.Models.IHierarchical> Core.Shared.Interfaces.Models.IHierarchical.Items
     {
         get
         {
             if (DefaultView == null)
             {
-                return Array.Empty<Interfaces.Models.IHierarchical>();
+                return Array.Empty<Core.Shared.Interfaces.Models.IHierarchical>();
             }
 
-            return DefaultView.Cast<Interfaces.Models.IHierarchical>().ToList();
+            return DefaultView.Cast<Core.Shared.Interfaces.Models.IHierarchical>().ToList();
         }
     }
 
-    Interfaces.Models.IHierarchical Interfaces.Models.IHierarchical.RootItem => Dependencies.Root;
+    Core.Shared.Interfaces.Models.IHierarchical Core.Shared.Interfaces.Models.IHierarchical.RootItem => Dependencies.Root;
 
-    Interfaces.Models.IHierarchical Interfaces.Models.IHierarchical.ParentItem => Parent;
+    Core.Shared.Interfaces.Models.IHierarchical Core.Shared.Interfaces.Models.IHierarchical.ParentItem => Parent;
 
-    bool Interfaces.Models.IHierarchical.IsItemExpanded
+    bool Core.Shared.Interfaces.Models.IHierarchical.IsItemExpanded
     {
         get => IsExpanded;
         set => IsExpanded = value;
     }
 
-    bool Interfaces.Models.IHierarchical.IsItemSelected
+    bool Core.Shared.Interfaces.Models.IHierarchical.IsItemSelected
     {
         // The getter reads the shared feedback state, while the setter compares against the local
         // flag. The two can differ when another node has been selected.
@@ -338,7 +338,7 @@ public sealed class BrowseItemViewModel : ViewModelBase, Interfaces.Models.IHier
 
     private PreviewModel PreviewModel { get; set; } = Empty<PreviewModel>.Instance;
 
-    private static Interfaces.Log.ILog Log { get; } = LogFactory.GetLog(typeof(BrowseItemViewModel));
+    private static Core.Shared.Interfaces.Log.ILog Log { get; } = LogFactory.GetLog(typeof(BrowseItemViewModel));
 
     public FileDetailsModel Model { get; } = Empty<FileDetailsModel>.Instance;
 

@@ -2,7 +2,7 @@ namespace Core.Shared.Utilities.Log
 {
     using System;
 
-    using Interfaces.Log;
+    using Core.Shared.Interfaces.Log;
 
     /// <summary>
     /// ILog that writes nothing. Each call hands back the timestamp it was given, so callers that

@@ -32,7 +32,7 @@ namespace Core.Shared.Utilities.Log
 			get { return Path.Combine(LogPath, LogFileName); }
 		}
 
-		public LogFile(Interfaces.Dispose.IDisposeStack disposeStack, bool keepFileOpen, string basePath, string originator, string processName,
+		public LogFile(Core.Shared.Interfaces.Dispose.IDisposeStack disposeStack, bool keepFileOpen, string basePath, string originator, string processName,
 			string header, int fileSizeInMB, int numberOfFiles)
 			: base(disposeStack)
 		{

@@ -5,7 +5,7 @@ namespace Core.Shared.Utilities.Log
     using System.Globalization;
     using System.Linq;
 
-    using Interfaces.Log;
+    using Core.Shared.Interfaces.Log;
     using Utilities.Lambdas;
 
     public class LogModelUtils

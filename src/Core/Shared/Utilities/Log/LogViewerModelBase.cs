@@ -6,15 +6,15 @@ namespace Core.Shared.Utilities.Log
     using System.Threading;
     using System.Threading.Tasks;
 
-    using Interfaces.Dispatchers;
-    using Interfaces.Dispose;
-    using Interfaces.Log;
-    using Interfaces.Progress;
+    using Core.Shared.Interfaces.Dispatchers;
+    using Core.Shared.Interfaces.Dispose;
+    using Core.Shared.Interfaces.Log;
+    using Core.Shared.Interfaces.Progress;
     using Utilities.Dispatchers;
     using Utilities.Dispose;
     using Utilities.Generics;
     using DateTimeZone;
-    using Interfaces.Generics;
+    using Core.Shared.Interfaces.Generics;
 
     /// <summary>
     /// Base for one log format's viewer. Every operation except GetPreview is posted to this

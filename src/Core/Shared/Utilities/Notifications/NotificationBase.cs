@@ -18,7 +18,7 @@ namespace Core.Shared.Utilities.Notifications
 
         private Dictionary<Guid, Action<TArgument>> Subscribers { get; } = new Dictionary<Guid, Action<TArgument>>();
 
-        private static Interfaces.Log.ILog Log { get; } = LogFactory.GetLog(nameof(NotificationBase<object>));
+        private static Core.Shared.Interfaces.Log.ILog Log { get; } = LogFactory.GetLog(nameof(NotificationBase<object>));
 
         #endregion
 

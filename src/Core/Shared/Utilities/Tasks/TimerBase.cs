@@ -12,7 +12,7 @@ namespace Core.Shared.Utilities.Tasks
     /// <summary>
     /// Common timer logic: checking on start, the started state, and a history of tick timestamps.
     /// </summary>
-    public abstract class TimerBase : DisposableObjectBase, Interfaces.Tasks.ITimer
+    public abstract class TimerBase : DisposableObjectBase, Core.Shared.Interfaces.Tasks.ITimer
     {
         protected TimerBase()
         {
@@ -92,7 +92,7 @@ namespace Core.Shared.Utilities.Tasks
                 throw new InvalidOperationException(@"Already started");
             }
 
-            if (interval < Interfaces.Constants.MinimumTimerInterval)
+            if (interval < Core.Shared.Interfaces.Constants.MinimumTimerInterval)
             {
                 throw new ArgumentOutOfRangeException(nameof(interval));
             }
@@ -117,21 +117,21 @@ namespace Core.Shared.Utilities.Tasks
 
         #region ITimer
 
-        string Interfaces.Tasks.ITimer.Id => Id;
+        string Core.Shared.Interfaces.Tasks.ITimer.Id => Id;
 
-        string Interfaces.Tasks.ITimer.Name => Name;
+        string Core.Shared.Interfaces.Tasks.ITimer.Name => Name;
 
-        IDispatcher Interfaces.Tasks.ITimer.Dispatcher => Dispatcher;
+        IDispatcher Core.Shared.Interfaces.Tasks.ITimer.Dispatcher => Dispatcher;
 
-        DispatcherPriority Interfaces.Tasks.ITimer.Priority => Priority;
+        DispatcherPriority Core.Shared.Interfaces.Tasks.ITimer.Priority => Priority;
 
-        TimeSpan Interfaces.Tasks.ITimer.Interval => GetInterval();
+        TimeSpan Core.Shared.Interfaces.Tasks.ITimer.Interval => GetInterval();
 
-        bool Interfaces.Tasks.ITimer.IsStarted => IsStarted;
+        bool Core.Shared.Interfaces.Tasks.ITimer.IsStarted => IsStarted;
 
-        DateTime Interfaces.Tasks.ITimer.LastTickAtInUTC => LastTickInUTCAt;
+        DateTime Core.Shared.Interfaces.Tasks.ITimer.LastTickAtInUTC => LastTickInUTCAt;
 
-        void Interfaces.Tasks.ITimer.Start(Action action, TimeSpan interval)
+        void Core.Shared.Interfaces.Tasks.ITimer.Start(Action action, TimeSpan interval)
         {
             InternalStart(() =>
                           {
@@ -140,9 +140,9 @@ namespace Core.Shared.Utilities.Tasks
                           }, interval);
         }
 
-        void Interfaces.Tasks.ITimer.Start(Func<Task> function, TimeSpan interval) => InternalStart(function, interval);
+        void Core.Shared.Interfaces.Tasks.ITimer.Start(Func<Task> function, TimeSpan interval) => InternalStart(function, interval);
 
-        void Interfaces.Tasks.ITimer.Stop()
+        void Core.Shared.Interfaces.Tasks.ITimer.Stop()
         {
             if (IsDisposed || !IsStarted)
             {
@@ -155,9 +155,9 @@ namespace Core.Shared.Utilities.Tasks
             Stop();
         }
 
-        void Interfaces.Tasks.ITimer.ChangeInterval(TimeSpan interval) => ChangeInterval(interval);
+        void Core.Shared.Interfaces.Tasks.ITimer.ChangeInterval(TimeSpan interval) => ChangeInterval(interval);
 
-        ICollection<DateTime> Interfaces.Tasks.ITimer.GetTimeStampsInUTCSince(DateTime timeStamp) => GetTimeStampsInUTCSince(timeStamp);
+        ICollection<DateTime> Core.Shared.Interfaces.Tasks.ITimer.GetTimeStampsInUTCSince(DateTime timeStamp) => GetTimeStampsInUTCSince(timeStamp);
 
         #endregion
     }

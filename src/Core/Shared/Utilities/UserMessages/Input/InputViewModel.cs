@@ -40,7 +40,7 @@ namespace Core.Shared.Utilities.UserMessages.Input
             LastUsedValues.Add(new LastUsedViewModel { Description = "Item 2", CanDelete = true });
         }
 
-        public InputViewModel(IDisposeStack disposeStack, IDispatcher uiDispatcher, Interfaces.Dialogs.IDialogs dialogs, InputUserMessageModel userMessageModel)
+        public InputViewModel(IDisposeStack disposeStack, IDispatcher uiDispatcher, Core.Shared.Interfaces.Dialogs.IDialogs dialogs, InputUserMessageModel userMessageModel)
             : base(disposeStack, uiDispatcher, dialogs)
         {
             UserMessageModel = userMessageModel;
@@ -135,7 +135,7 @@ namespace Core.Shared.Utilities.UserMessages.Input
         /// <summary>
         /// This dialog cannot be shown on its own UI thread; any call to this override throws.
         /// </summary>
-        protected override void ShowOnOwnUIThread(Interfaces.Dialogs.IDialogs dialogs)
+        protected override void ShowOnOwnUIThread(Core.Shared.Interfaces.Dialogs.IDialogs dialogs)
         {
             throw new NotSupportedException();
         }

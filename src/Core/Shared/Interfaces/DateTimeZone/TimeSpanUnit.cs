@@ -1,0 +1,12 @@
+namespace Core.Shared.Interfaces.DateTimeZone
+{
+    public enum TimeSpanUnit
+    {
+        Milliseconds,
+        Seconds,
+        Minutes,
+        Hours,
+        Days,
+        Weeks
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Core.Shared.Interfaces.Dispose
+{
+    public interface IDisposableEx : IDisposable
+    {
+    }
+}

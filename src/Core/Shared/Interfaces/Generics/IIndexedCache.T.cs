@@ -1,0 +1,13 @@
+namespace Core.Shared.Interfaces.Generics
+{
+    /// <summary>
+    /// Stores each distinct value once and hands out a small index for it.
+    /// </summary>
+    public interface IIndexedCache<T>
+    {
+        int Count { get; }
+        int Add(T item);
+        T Get(int index);
+        void Clear();
+    }
+}
