@@ -32,20 +32,20 @@ public static class DateTimeExtensions
 
     public static TimeSpanUnit ToUnit(this TimeSpan timeSpan)
     {
-        // Returns the next larger unit than the span reaches: under 1 second gives Seconds, 90
-        // seconds gives Hours, 2 days gives Weeks.
+        // Returns the largest unit the span reaches: under 1 second gives Milliseconds, 90
+        // seconds gives Minutes, 2 days gives Days.
         if (Math.Abs(timeSpan.TotalSeconds) < 1)
-            return TimeSpanUnit.Seconds;
+            return TimeSpanUnit.Milliseconds;
 
         if (Math.Abs(timeSpan.TotalMinutes) < 1)
-            return TimeSpanUnit.Minutes;
+            return TimeSpanUnit.Seconds;
 
         if (Math.Abs(timeSpan.TotalHours) < 1)
-            return TimeSpanUnit.Hours;
+            return TimeSpanUnit.Minutes;
 
         if (Math.Abs(timeSpan.TotalDays) < 1)
-            return TimeSpanUnit.Days;
+            return TimeSpanUnit.Hours;
 
-        return TimeSpanUnit.Weeks;
+        return TimeSpanUnit.Days;
     }
 }

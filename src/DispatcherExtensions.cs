@@ -71,7 +71,7 @@ public static class DispatcherExtensions
                     else if (tsk.IsCanceled)
                         taskCompletionSource.SetCanceled();
                     else if (tsk.IsFaulted)
-                        taskCompletionSource.SetException(tsk.Exception);
+                        taskCompletionSource.SetException(tsk.Exception.InnerExceptions);
                     else
                         taskCompletionSource.SetResult(default);
                 });
@@ -101,7 +101,7 @@ public static class DispatcherExtensions
                     else if (tsk.IsCanceled)
                         taskCompletionSource.SetCanceled();
                     else if (tsk.IsFaulted)
-                        taskCompletionSource.SetException(tsk.Exception);
+                        taskCompletionSource.SetException(tsk.Exception.InnerExceptions);
                     else
                         taskCompletionSource.SetResult(false);
                 });

@@ -47,6 +47,31 @@ namespace Core.Shared.Utilities
         }
 
         /// <summary>
+        /// The entry as one comma-separated line, in the column order of the export: the given
+        /// properties, or when none is given every column of the header but FileName.
+        /// </summary>
+        public static string ConvertToString(this ILogModel logModel, params string[] properties)
+        {
+            var columns = new (string Property, Func<string> Value)[]
+            {
+                (nameof(ILogModel.TimeStamp), () => logModel.TimeStamp.ToString(LogModelConstants.LogTimeStampFormatWithTimeZone)),
+                (nameof(ILogModel.FileName), () => logModel.FileName),
+                (nameof(ILogModel.Originator), () => logModel.Originator),
+                (nameof(ILogModel.Category), () => logModel.Category),
+                (nameof(ILogModel.ClassName), () => logModel.ClassName),
+                (nameof(ILogModel.Audience), () => logModel.Audience.ToString()),
+                (nameof(ILogModel.Severity), () => logModel.Severity.ToString()),
+                (nameof(ILogModel.ProcessId), () => logModel.ProcessId.ToString()),
+                (nameof(ILogModel.ThreadId), () => logModel.ThreadId.ToString()),
+                (nameof(ILogModel.Message), () => logModel.Message)
+            };
+
+            return string.Join(",", columns
+                .Where(column => properties.Length == 0 ? column.Property != nameof(ILogModel.FileName) : properties.Contains(column.Property))
+                .Select(column => column.Value()));
+        }
+
+        /// <summary>
         /// Exports the log models asynchronously.
         /// </summary>
         /// <param name="logModels">The log models to write to file.</param>

@@ -6,7 +6,6 @@ namespace Core.Shared.Interfaces.DateTimeZone
         Seconds,
         Minutes,
         Hours,
-        Days,
-        Weeks
+        Days
     }
 }

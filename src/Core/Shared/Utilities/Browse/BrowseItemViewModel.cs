@@ -16,7 +16,6 @@ using Core.Shared.Utilities.Dispose;
 using Core.Shared.Utilities.Extensions;
 using Core.Shared.Utilities.FileAndDisk;
 using Core.Shared.Utilities.Global;
-using Core.Shared.Utilities.HashCodes;
 using Core.Shared.Utilities.Log;
 using Core.Shared.Utilities.MVVM;
 using Core.Shared.Utilities.Process;

@@ -24,7 +24,7 @@ using Core.Shared.Utilities.MediaService;
 using Core.Shared.Utilities.Models;
 using Core.Shared.Utilities.MVVM;
 using Core.Shared.Utilities.Process;
-using Core.Shared.Utilities.UserMessageService;
+using Core.Shared.Utilities.UserMessages;
 using Core.Shared.Utilities.Dispatchers;
 
 namespace Core.Shared.Utilities.Browse

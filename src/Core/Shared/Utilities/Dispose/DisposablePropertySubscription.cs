@@ -31,10 +31,9 @@ namespace Core.Shared.Utilities.Dispose {
 		private async void OnPropertyChanged(object sender, PropertyChangedEventArgs eventArgs) {
 			if (IsDisposed)
 				return;
-			// A null or empty event name (all properties changed) always runs the task. Otherwise
-			// the name must equal PropertyName, so an empty PropertyName reacts only to those
-			// events.
-			if (PropertyName != string.Empty || !string.IsNullOrEmpty(eventArgs.PropertyName)) {
+			// A null or empty event name (all properties changed) always runs the task, and an
+			// empty PropertyName reacts to every event. Otherwise the name must equal PropertyName.
+			if (PropertyName != string.Empty && !string.IsNullOrEmpty(eventArgs.PropertyName)) {
 				if (eventArgs.PropertyName != PropertyName && !string.IsNullOrEmpty(eventArgs.PropertyName))
 					return;
 			}

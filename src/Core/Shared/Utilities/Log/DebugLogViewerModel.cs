@@ -8,7 +8,6 @@ using Core.Shared.Interfaces.Log;
 using Core.Shared.Interfaces.Models;
 using Core.Shared.Interfaces.Process;
 using Core.Shared.Interfaces.Progress;
-using Core.Shared.Interfaces.Publisher;
 using Core.Shared.Utilities.Dispatchers;
 using Core.Shared.Utilities.Generics;
 

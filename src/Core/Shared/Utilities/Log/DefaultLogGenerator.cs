@@ -76,7 +76,7 @@ namespace Core.Shared.Utilities.Log
 		{
 			Dispatcher = new Dispatcher(DisposeStack, "LogDispatcher", "Log", ApartmentState.MTA, false, false);
 			LazyPoster = new LazyPoster(DisposeStack, Dispatcher, DispatcherPriority.Normal, Constants.OptimalPartitionSizeForPosting, PostInterval, string.Empty);
-			CommitTimer = new DefaultTimer(DisposeStack, Dispatcher, "CommitMessageBuffer", "Commit Message Buffer to Disk", DispatcherPriority.Normal);
+			CommitTimer = new SleepTimer(DisposeStack, Dispatcher, "CommitMessageBuffer", "Commit Message Buffer to Disk", DispatcherPriority.Normal);
 			CommitTimer.Start(CommitMessageBufferToDisk, CommitInterval);
 		}
 
@@ -124,7 +124,7 @@ namespace Core.Shared.Utilities.Log
 			CommitTimer.Stop();
 
 			Dispatcher.WaitForIdle();
-			Dispatcher.Dispose();
+			Dispatcher.TryDispose();
 		}
 
 		/// <summary>

@@ -24,10 +24,12 @@ namespace Core.Shared.Utilities.Log
 		{
 			var logGenerator = disposeStack.Push(new T());
 
-			logGenerator.Initialize(originator, basePath, fileSizeInMB, nrOfFiles, keepLogFileOpen);
-
+			// Stored before Initialize, because what Initialize creates (its dispatcher, timer and
+			// notifications) takes a log from GetLog as soon as it is first constructed.
 			LogGenerator = logGenerator;
 			Log = logGenerator;
+
+			logGenerator.Initialize(originator, basePath, fileSizeInMB, nrOfFiles, keepLogFileOpen);
 
 			return logGenerator;
 		}

@@ -10,7 +10,7 @@ namespace Core.Shared.Utilities.Log
     /// Stores file name, originator, class name and category as indexes into a shared cache, so
     /// repeated strings are kept only once.
     /// </summary>
-    public class LogModel : NotifyPropertyChanged, ILogModel
+    public class LogModel : MVVM.NotifyPropertyChangedBase, ILogModel
     {
         /// <summary>
         /// When this is null, the name getters return an empty string, but the setters throw.

@@ -10,6 +10,8 @@ namespace Core.Shared.Utilities.MVVM
     {
         private System.Func<T, Task> AsyncFunction { get; }
 
+        private string DebuggerDisplay => $"{GetType().Name}, IsExecuting = {IsExecuting}";
+
         /// <summary>
         /// The base class gets a no-op synchronous action. The real work runs through the
         /// ExecuteAsync override. A null function throws ArgumentNullException.

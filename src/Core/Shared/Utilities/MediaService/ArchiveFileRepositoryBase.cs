@@ -15,7 +15,6 @@ using Core.Shared.Translations;
 using Core.Shared.Utilities.Dispose;
 using Core.Shared.Utilities.FileAndDisk;
 using Core.Shared.Utilities.Log;
-using Core.Shared.Utilities.MediaService.FileDevice;
 using Core.Shared.Utilities.Notifications;
 
 using Microsoft.VisualBasic;

@@ -1,0 +1,9 @@
+using System;
+
+namespace Core.Shared.Interfaces.Log
+{
+    public interface ILogModelFactory
+    {
+        ILogModel CreateLogModel(int fileNameIndex, DateTime timeStamp);
+    }
+}
