@@ -1,5 +1,6 @@
 using System.Threading;
 using Core.Shared.Interfaces.Deployment;
+using Core.Shared.Utilities;
 
 public static class DeploymentControllerExtensions
 {
@@ -22,7 +23,7 @@ public static class DeploymentControllerExtensions
         {
             // Already Deployed or Failed means the event may never fire again, so waiting would
             // hang.
-            if (deploymentController.State != DeploymentState.Deployed && deploymentController.State != DeploymentState.Failed)
+            if (deploymentController.State != DeploymentState.Deployed && deploymentController.State != DeploymentState.DeployFailed)
                 deploymentDone.Wait();
         }
     }

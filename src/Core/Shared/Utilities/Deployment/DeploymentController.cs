@@ -247,7 +247,7 @@ namespace Core.Shared.Utilities.Deployment
     {
       ControllerDispatcher.ThrowWhenIAmNotOnYourThread();
 
-      return ExecutedStages.Where(x => x.StageResult == DeploymentStageResult.Fail).Select(executedStage => executedStage.FailReason).ToReadOnlyCopy();
+      return ExecutedStages.Where(x => x.StageResult == DeploymentStageResult.Failed).Select(executedStage => executedStage.FailReason).ToReadOnlyCopy();
     }
 
     #region On
@@ -304,7 +304,7 @@ namespace Core.Shared.Utilities.Deployment
 
       // With one failed stage among five the state becomes DeployFailed; All is true only when
       // every stage passed.
-      DeploymentState = ExecutedStages.All(x => x.StageResult == DeploymentStageResult.Pass) ? DeploymentState.Deployed : DeploymentState.DeployFailed;
+      DeploymentState = ExecutedStages.All(x => x.StageResult == DeploymentStageResult.Succeeded) ? DeploymentState.Deployed : DeploymentState.DeployFailed;
 
       DispatcherForNotifications.Raise(DeploymentDone, (DeploymentState == DeploymentState.Deployed, GetFailReasons()));
     }

@@ -150,7 +150,7 @@ namespace Core.Shared.Utilities.FileAndDisk {
 			try {
 				// Embedded quotes are removed so the path stays one quoted argument. Launch
 				// failures are ignored.
-				using (Process.Start("explorer", "/e, /select, \"" + fileName.Replace("\"", string.Empty) + "\"")) {
+				using (System.Diagnostics.Process.Start("explorer", "/e, /select, \"" + fileName.Replace("\"", string.Empty) + "\"")) {
 				}
 			}
 			catch {

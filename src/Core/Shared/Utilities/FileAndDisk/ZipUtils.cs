@@ -26,7 +26,7 @@ namespace Core.Shared.Utilities.FileAndDisk
 			processStartInfo.CreateNoWindow = true;
 			processStartInfo.RedirectStandardOutput = true;
 			
-			if (Process.Start(processStartInfo) is Process process)
+			if (System.Diagnostics.Process.Start(processStartInfo) is System.Diagnostics.Process process)
 			{
 				using (process)
 				using (FileStream fsOut = new FileStream(targetFileName, FileMode.Create, FileAccess.Write, FileShare.None))

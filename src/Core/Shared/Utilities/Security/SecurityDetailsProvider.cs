@@ -5,7 +5,7 @@ namespace Core.Shared.Utilities.Security
 
 	public sealed class SecurityDetailsProvider : ISecurityDetailsProvider
 	{
-		public (string IdentityName, bool RunAsAdministrator) GetCurrentIdentityDetails()
+		public (string Name, bool Elevated) GetCurrentIdentityDetails()
 		{
 			var identity = WindowsIdentity.GetCurrent();
 			var principal = new WindowsPrincipal(identity);
