@@ -546,7 +546,7 @@ namespace Core.Shared.Utilities.Browse
 
                 LoadingItems = _itemLoaders > 0;
                 LoadingPreviews = _previewLoaders > 0;
-            }, debounce: TimeSpan.FromMilliseconds(200));
+            }, defaultDeferDelay: TimeSpan.FromMilliseconds(200));
         }
 
         /// <summary>

@@ -146,7 +146,7 @@ namespace Core.Shared.Utilities.Browse
 		private async Task<FileDetailsModel[]> OnSelectedItemsAsync(IFileRepository zipFileRepository, IEnumerable<FileDetailsModel> selectedItems)
 		{
 			// Not in a background operation - so a simple Wait is sufficient
-			IDialog dialog = PleaseWaitViewModel.Show(Dialogs, Strings.string_Extracting, isCancellable: true, allowClose: true);
+			IDialog dialog = PleaseWaitViewModel.Show(Dialogs, Strings.string_Extracting, isIndeterminate: true, blockClose: false);
 
 			// Convert the zip file directory selection to a file selection
 			ICollection<FileDetailsModel> selectedItemsFiles = await zipFileRepository.GetFilesFromSelectionAsync(selectedItems);

@@ -124,6 +124,12 @@ namespace Core.Shared.Utilities.MVVM
             return found ? value : defaultValue;
         }
 
+        protected T GetProperty<T>(T defaultValue, [CallerMemberName] string propertyName = null)
+            => GetProperty(false, defaultValue, propertyName);
+
+        protected T SetProperty<T>(T newValue, Action<(T oldValue, T newValue)> post, [CallerMemberName] string propertyName = null)
+            => SetProperty(newValue, null, post, propertyName);
+
         /// <summary>
         /// This overload takes the name explicitly, so a member can set a property other than
         /// itself.

@@ -117,9 +117,9 @@ namespace Core.Shared.Utilities.UserMessages.Input
             // null leaves the typed value as it is.
             set => SetProperty(value, args =>
             {
-                if (args.NewValue != null)
+                if (args.newValue != null)
                 {
-                    InputValue = args.NewValue.Description;
+                    InputValue = args.newValue.Description;
                 }
             });
         }

@@ -18,28 +18,28 @@ namespace Core.Shared.Utilities.UserMessages.MessageBox
         /// <summary>Description</summary>
         public string Description
         {
-            get => GetProperty();
+            get => GetProperty<string>();
             set => SetProperty(value);
         }
 
         /// <summary>Message</summary>
         public string Message
         {
-            get => GetProperty();
+            get => GetProperty<string>();
             set => SetProperty(value);
         }
 
         /// <summary>Type</summary>
         public UserMessageType Type
         {
-            get => GetProperty();
+            get => GetProperty<UserMessageType>();
             private set => SetProperty(value);
         }
 
         /// <summary>UserResult</summary>
         public UserMessageConfirmedResult Result
         {
-            get => GetProperty();
+            get => GetProperty<UserMessageConfirmedResult>();
             set => SetProperty(value);
         }
 

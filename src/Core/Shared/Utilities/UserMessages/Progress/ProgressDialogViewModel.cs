@@ -38,7 +38,7 @@ namespace Core.Shared.Utilities.UserMessages.Progress
         /// <summary>Progress value</summary>
         public int Progress
         {
-            get => GetProperty();
+            get => GetProperty<int>();
             set => SetProperty(value);
         }
 
