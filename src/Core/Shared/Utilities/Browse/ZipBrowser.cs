@@ -169,9 +169,9 @@ namespace Core.Shared.Utilities.Browse
 
 		private async Task ExtractFileAsync(IFileRepository zipFileRepository, string fileName, IList<FileDetailsModel> extractedFiles)
 		{
-			// The temp file is created on disk straight away and registered on the dispose stack.
-			// The Result is not checked before Value is read.
-			Result<TemporaryFile> temporaryFile = TemporaryFile.GenerateUniqueFileName(DisposeStack, TempDirectory, fileName, generateFile: true);
+			// The temp file is registered on the dispose stack but kept when it is disposed, since
+			// the extracted files are handed on. The Result is not checked before Value is read.
+			Result<TemporaryFile> temporaryFile = TemporaryFile.GenerateUniqueFileName(DisposeStack, TempDirectory, fileName, skipDeleteDuringDispose: true);
 
 			Result<FileDetailsModel> result = await zipFileRepository.CopyFileAsync(fileName, temporaryFile.Value.FileName);
 

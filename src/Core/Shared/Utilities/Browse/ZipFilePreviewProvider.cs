@@ -73,9 +73,9 @@ namespace Core.Shared.Utilities.Browse
                 return Result.Failed(Strings.string_FileNotExist.FormatInvariant(fileName));
             }
 
-            // Unlike extraction in ZipBrowser, the file is not created here, so CopyFileAsync
-            // creates it.
-            Result<TemporaryFile> temporaryFileResult = TemporaryFile.GenerateUniqueFileName(DisposeStack, TempFolder, fileName, generateFile: false);
+            // Unlike extraction in ZipBrowser, the file is deleted when the dispose stack is
+            // disposed; CopyFileAsync creates it.
+            Result<TemporaryFile> temporaryFileResult = TemporaryFile.GenerateUniqueFileName(DisposeStack, TempFolder, fileName, skipDeleteDuringDispose: false);
 
             if (!temporaryFileResult.Succeeded)
             {

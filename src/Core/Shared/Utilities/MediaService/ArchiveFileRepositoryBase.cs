@@ -17,7 +17,7 @@ using Core.Shared.Utilities.FileAndDisk;
 using Core.Shared.Utilities.Log;
 using Core.Shared.Utilities.Notifications;
 
-using Microsoft.VisualBasic;
+using CompareMethod = Microsoft.VisualBasic.CompareMethod;
 using Microsoft.VisualBasic.CompilerServices;
 
 namespace Core.Shared.Utilities.MediaService

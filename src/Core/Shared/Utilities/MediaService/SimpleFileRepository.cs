@@ -82,7 +82,7 @@ namespace Core.Shared.Utilities.MediaService
         }
 
         /// <inheritdoc/>
-        async Task<Result<(FileDetailsModel[] Files, DirectoryDetailsModel[] Directories)>> IFileRepository.GetFilesAndDirectoriesAsync(string path)
+        async Task<Result<(FileDetailsModel[] files, DirectoryDetailsModel[] directories)>> IFileRepository.GetFilesAndDirectoriesAsync(string path)
         {
             Result isValidPathResult = IsValidPath(path);
             return !isValidPathResult.Succeeded ? isValidPathResult : await GetFilesAndDirectoriesAsync(path);
