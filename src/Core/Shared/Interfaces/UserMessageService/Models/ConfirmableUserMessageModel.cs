@@ -1,4 +1,3 @@
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace Core.Shared.Interfaces.UserMessageService.Models
@@ -9,26 +8,26 @@ namespace Core.Shared.Interfaces.UserMessageService.Models
     /// </summary>
     public class ConfirmableUserMessageModel : UserMessageModel
     {
-        private readonly TaskCompletionSource<ConfirmableUserMessageModel> _completion =
-            new(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        private int _completed;
+        private TaskCompletionSource<ConfirmableUserMessageModel> Completion { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public UserMessageConfirmedResult Result { get; private set; }
 
         public bool IsConfirmed => Result == UserMessageConfirmedResult.Ok || Result == UserMessageConfirmedResult.Yes;
 
-        public Task<ConfirmableUserMessageModel> Task => _completion.Task;
+        public Task<ConfirmableUserMessageModel> Task => Completion.Task;
 
         public void Complete(UserMessageConfirmedResult result)
         {
-            if (Interlocked.Exchange(ref _completed, 1) == 1)
+            lock (Completion)
             {
-                return;
-            }
+                if (Completion.Task.IsCompleted)
+                {
+                    return;
+                }
 
-            Result = result;
-            _completion.TrySetResult(this);
+                Result = result;
+                Completion.SetResult(this);
+            }
         }
     }
 }

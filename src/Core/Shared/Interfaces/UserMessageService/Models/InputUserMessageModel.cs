@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace Core.Shared.Interfaces.UserMessageService.Models
@@ -10,10 +9,7 @@ namespace Core.Shared.Interfaces.UserMessageService.Models
     /// </summary>
     public class InputUserMessageModel : UserMessageModel
     {
-        private readonly TaskCompletionSource<InputUserMessageModel> _completion =
-            new(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        private int _completed;
+        private TaskCompletionSource<InputUserMessageModel> Completion { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public string InputLabel { get; set; }
         public string InputDefaultValue { get; set; }
@@ -22,18 +18,21 @@ namespace Core.Shared.Interfaces.UserMessageService.Models
         public bool Confirmed { get; private set; }
         public string InputValue { get; private set; }
 
-        public Task<InputUserMessageModel> Task => _completion.Task;
+        public Task<InputUserMessageModel> Task => Completion.Task;
 
         public void Complete(bool confirmed, string inputValue)
         {
-            if (Interlocked.Exchange(ref _completed, 1) == 1)
+            lock (Completion)
             {
-                return;
-            }
+                if (Completion.Task.IsCompleted)
+                {
+                    return;
+                }
 
-            Confirmed = confirmed;
-            InputValue = inputValue;
-            _completion.TrySetResult(this);
+                Confirmed = confirmed;
+                InputValue = inputValue;
+                Completion.SetResult(this);
+            }
         }
     }
 }
