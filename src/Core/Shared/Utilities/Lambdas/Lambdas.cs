@@ -113,7 +113,8 @@ namespace Core.Shared.Utilities.Lambdas
                                 case '|':
                                     whitespace = false;
                                     CloseParameter();
-                                    compilableExpression += ch;
+                                    // & and | become C#'s && and ||; quoted ones stay as text.
+                                    compilableExpression += ch is '&' or '|' ? new string(ch, 2) : ch.ToString();
                                     break;
 
                                 #endregion
@@ -161,11 +162,6 @@ namespace Core.Shared.Utilities.Lambdas
 
             // Replace any empty methods
             compilableExpression = compilableExpression.Replace($"{predicateFullMethodName}(x,y,\"\")", string.Empty);
-
-            // Runs after the parameter text is built, so a quoted & or | inside a parameter is
-            // also doubled.
-            compilableExpression = compilableExpression.Replace("&", "&&");
-            compilableExpression = compilableExpression.Replace("|", "||");
 
             #endregion
 
