@@ -213,7 +213,7 @@ namespace Core.Shared.Utilities.MediaService
                 {
                     var file = new FileDetailsModel()
                     {
-                        Name = archive.DeviceModel.RootPath + @"\" + archiveEntry.FileName,
+                        Name = archive.DeviceModel.RootPath + Path.DirectorySeparatorChar + archiveEntry.FileName,
                         Size = archiveEntry.Size,
                         Modified = archiveEntry.LastWriteTime
                     };
@@ -245,6 +245,9 @@ namespace Core.Shared.Utilities.MediaService
                     continue;
 
                 string candidate = archiveEntry.DirectoryName.Remove(0, relativePath.Length);
+                // The match must end at a separator, so a folder "logs" is no child "s" of "log".
+                if (relativePath.Length > 0 && !candidate.StartsWith(Path.DirectorySeparatorChar.ToString()))
+                    continue;
                 candidate = candidate.TrimStart(Path.DirectorySeparatorChar);
                 if (String.IsNullOrEmpty(candidate))
                     continue;
