@@ -194,14 +194,14 @@ namespace Core.Shared.Utilities.MediaService
 				return Array.Empty<FileDetailsModel>();
 			}
 
+			// The same exclusions as in the folder listing, so both show the same files.
+			var excludedFiles = string.IsNullOrEmpty(favoriteFiles.ExcludingFavorites) ? null : GetExcludedFiles(root, favoriteFiles);
 			var favoriteFileDetails = new List<FileDetailsModel>();
 			foreach (var fileSearchDetails in favoriteFiles.SearchDetails)
 			{
 				foreach (var path in fileSearchDetails.GetPaths())
 				{
-					// Files are read here without exclusions, so this list can contain files that
-					// the folder listing left out.
-					var fileDetails = GetFiles(title, root, path, fileSearchDetails.GetSearchPatterns());
+					var fileDetails = GetFiles(title, root, path, fileSearchDetails.GetSearchPatterns(), excludedFiles);
 					if (!fileDetails.IsNullOrEmpty())
 					{
 						favoriteFileDetails.AddRange(fileDetails);
