@@ -13,7 +13,8 @@ namespace Core.Shared.Utilities.Log
     public class LogModel : MVVM.NotifyPropertyChangedBase, ILogModel
     {
         /// <summary>
-        /// When this is null, the name getters return an empty string, but the setters throw.
+        /// Set by a viewer's StartAsync to the cache it is handed. When this is null, the name
+        /// getters return an empty string, but the setters throw.
         /// </summary>
         public static ILogModelCache LogModelCache { get; set; }
 

@@ -24,6 +24,11 @@ namespace Core.Shared.Utilities.Log
                 headerProperties.Add("Date,Time");
             }
 
+            if (properties.Contains(nameof(ILogModel.FileName)))
+            {
+                headerProperties.Add(nameof(ILogModel.FileName));
+            }
+
             if (properties.Contains(nameof(ILogModel.Originator)))
             {
                 headerProperties.Add(nameof(ILogModel.Originator));
@@ -259,9 +264,10 @@ namespace Core.Shared.Utilities.Log
         }
 
         /// <summary>
-        /// Example: "[Foo] bar" gives ("bar", "Foo"). The two characters after ']' are skipped, on
-        /// the assumption that one space follows. With no leading '[' or no ']', the class name is
-        /// Unknown and the message is kept whole. A null message becomes an empty string.
+        /// Example: "[Foo] bar" gives ("bar", "Foo"), and "[Foo]" gives ("", "Foo"). The two
+        /// characters after ']' are skipped, on the assumption that one space follows. With no
+        /// leading '[' or no ']', the class name is Unknown and the message is kept whole. A null
+        /// message becomes an empty string.
         /// </summary>
         public static (string message, string className) GetMessageAndClassName(string logMessage)
         {
@@ -275,7 +281,7 @@ namespace Core.Shared.Utilities.Log
                 if (indexOfCloseBracket > 0)
                 {
                     className = messageWithoutClassName.Substring(1, indexOfCloseBracket - 1);
-                    messageWithoutClassName = messageWithoutClassName.Substring(indexOfCloseBracket + 2);
+                    messageWithoutClassName = messageWithoutClassName.Substring(Math.Min(indexOfCloseBracket + 2, messageWithoutClassName.Length));
                 }
             }
 

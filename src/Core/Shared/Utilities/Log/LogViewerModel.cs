@@ -545,7 +545,7 @@ namespace Core.Shared.Utilities.Log
 
         private Dictionary<string, TLogFileDetails> FilePositions { get; } = new Dictionary<string, TLogFileDetails>();
 
-        private Dictionary<string, FileSystemWatcherDetails> FileSystemWatchers { get; } = new Dictionary<string, FileSystemWatcherDetails>();
+        private Dictionary<(string Path, string Filter), FileSystemWatcherDetails> FileSystemWatchers { get; } = new Dictionary<(string Path, string Filter), FileSystemWatcherDetails>();
 
         private MemoryMap<ActiveLogFiles> ActiveLogFilesMap { get; }
 
@@ -591,9 +591,9 @@ namespace Core.Shared.Utilities.Log
 
         private bool WatchFolder(string path, string filter)
         {
-            // A path already watched is left as is; false tells the caller no new watcher was
-            // made.
-            if (FileSystemWatchers.ContainsKey(path))
+            // A path already watched with this filter is left as is; false tells the caller no
+            // new watcher was made.
+            if (FileSystemWatchers.ContainsKey((path, filter)))
             {
                 return false;
             }
@@ -621,7 +621,7 @@ namespace Core.Shared.Utilities.Log
                 // Raising events is enabled before the watcher is stored; if it throws, the
                 // watcher is not stored and false is returned.
                 fileSystemWatcher.EnableRaisingEvents = true;
-                FileSystemWatchers.Add(path, fileSystemWatcherDetails);
+                FileSystemWatchers.Add((path, filter), fileSystemWatcherDetails);
                 return true;
             }
             catch (Exception)
@@ -632,13 +632,14 @@ namespace Core.Shared.Utilities.Log
 
         private void UnwatchFolder(string fullPath)
         {
-            if (!FileSystemWatchers.TryGetValue(fullPath, out FileSystemWatcherDetails fileSystemWatcherDetails))
+            var key = (fullPath, $"*{Details.SupportedExtension}");
+            if (!FileSystemWatchers.TryGetValue(key, out FileSystemWatcherDetails fileSystemWatcherDetails))
             {
                 return;
             }
 
             fileSystemWatcherDetails.Dispose();
-            FileSystemWatchers.Remove(fullPath);
+            FileSystemWatchers.Remove(key);
         }
 
         private TLogFileDetails GetExistingOrAddNewLogFileDetails(string fileName)

@@ -139,6 +139,9 @@ namespace Core.Shared.Utilities.Log
             return Dispatcher.PostAsync(() =>
                                         {
                                             LogModelCache = logModelCache;
+                                            // The entries read their names from the static cache,
+                                            // so it is the one the viewer is handed.
+                                            LogModel.LogModelCache = logModelCache;
                                             LogModelFactory = logModelFactory;
                                             LogFolders.Clear();
                                             // LogFolders is replaced, not merged, on each start.
