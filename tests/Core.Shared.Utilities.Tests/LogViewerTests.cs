@@ -22,6 +22,7 @@ namespace Core.Shared.Utilities.Tests
     /// exports and summarises the entries. The entries take their names from the one static cache,
     /// so these tests stay in one class and run one after the other.
     /// </summary>
+    [Collection(nameof(LogModel.LogModelCache))]
     public class LogViewerTests : IDisposable
     {
         private static readonly DateTime T0 = new DateTime(2024, 3, 1, 10, 0, 0, DateTimeKind.Utc).AddTicks(1234567);
