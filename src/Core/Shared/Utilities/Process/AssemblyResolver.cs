@@ -37,7 +37,7 @@ public sealed class AssemblyResolver : DisposableObjectBase
 
         foreach (string location in SearchLocations)
         {
-            string dllPath = location + "\\" + name;
+            string dllPath = location + Path.DirectorySeparatorChar + name;
 
             if (!dllPath.EndsWith(".dll"))
             {
