@@ -49,17 +49,17 @@ namespace Core.Shared.Utilities.Web
 
                 try
                 {
-                    // A response without Content-Disposition is rejected, as it carries no file
-                    // name to save under.
-                    if (!response.SupportsHeaders ||
-                        !response.Headers.AllKeys.Contains(ContentDisposition))
-                        throw new InvalidOperationException(Strings.string_URL_NoValidContent);
-
-                    var contentDisposition =
-                        new ContentDisposition(response.Headers[ContentDisposition]);
-
                     if (string.IsNullOrEmpty(targetFileName))
                     {
+                        // A response without Content-Disposition is rejected, as it carries no file
+                        // name to save under.
+                        if (!response.SupportsHeaders ||
+                            response.Headers[ContentDisposition] == null)
+                            throw new InvalidOperationException(Strings.string_URL_NoValidContent);
+
+                        var contentDisposition =
+                            new ContentDisposition(response.Headers[ContentDisposition]);
+
                         if (string.IsNullOrEmpty(targetPath))
                         {
                             throw new ArgumentException("You at least need to specify a targetPath");
