@@ -294,7 +294,7 @@ public static class Program
             Assert.False(HostingEnvironment.RunningInDesigner());
         }
 
-        [Fact(Skip = "needs the WMI stand-in")]
+        [Fact]
         public void HostingEnvironment_RunningVirtual_FindsNoVirtualMachineWithoutAMatch()
         {
             Assert.Equal((false, string.Empty), HostingEnvironment.RunningVirtual());
