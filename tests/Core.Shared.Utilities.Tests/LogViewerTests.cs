@@ -94,7 +94,7 @@ namespace Core.Shared.Utilities.Tests
             log.Info(T0, "started", null, Audience.Application);
             log.Warning(T0.AddSeconds(1), "first line" + Environment.NewLine + "second line", "Other", Audience.Developer);
             log.Error(T0.AddSeconds(2), "failed,retrying");
-            var file = LogFolders.WaitForFileWithLine(folder, ",failed,retrying");
+            var file = LogFileReader.WaitForLineInFile(line => line.EndsWith(",failed,retrying", StringComparison.Ordinal), folder).File;
 
             var viewer = NewViewer();
             var start = await Start(viewer, folder);
@@ -109,7 +109,7 @@ namespace Core.Shared.Utilities.Tests
 
             threadId = Thread.CurrentThread.ManagedThreadId;
             log.Fatal(T0.AddSeconds(3), "appended");
-            LogFolders.WaitForFileWithLine(folder, ",appended");
+            LogFileReader.WaitForLineInFile(line => line.EndsWith(",appended", StringComparison.Ordinal), folder);
             var refresh = await viewer.RefreshAsync(() => false);
             generator.Dispose();
 
@@ -170,7 +170,7 @@ namespace Core.Shared.Utilities.Tests
             Assert.Equal((42, 0, 7), (details.NrOfLogModels, details.NrOfWarnings, details.NrOfErrors));
 
             await viewer.UnwatchFileAsync(file);
-            File.AppendAllText(file, LogFolders.ReadLines(file)[1] + Environment.NewLine);
+            File.AppendAllText(file, LogFileReader.ReadLines(file)[1] + Environment.NewLine);
             var refresh = await viewer.RefreshAsync(() => false);
             Assert.Empty(refresh.LogModels);
             Assert.Empty(refresh.LogFileDetails);
@@ -183,11 +183,11 @@ namespace Core.Shared.Utilities.Tests
             var closed = LogFolders.Write(folder, x => x.WriteInfo("closed"));
             using var followed = LogFolders.StartGenerator(folder);
             new LogWriter("Followed", followed).WriteInfo("followed");
-            var followedFile = LogFolders.WaitForFileWithLine(folder, ",followed");
+            var followedFile = LogFileReader.WaitForLineInFile(line => line.EndsWith(",followed", StringComparison.Ordinal), folder).File;
             var otherFolder = folders.New();
             using var other = LogFolders.StartGenerator(otherFolder);
             new LogWriter("Other", other).WriteInfo("other");
-            var otherFile = LogFolders.WaitForFileWithLine(otherFolder, ",other");
+            var otherFile = LogFileReader.WaitForLineInFile(line => line.EndsWith(",other", StringComparison.Ordinal), otherFolder).File;
 
             var viewer = NewViewer();
             Assert.Equal(2, (await Start(viewer, folder)).LogFileDetails.Count);

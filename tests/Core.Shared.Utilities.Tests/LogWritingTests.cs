@@ -47,23 +47,6 @@ namespace Core.Shared.Utilities.Tests
             return Directory.GetFiles(folder, "*.txt").Except(before).Single();
         }
 
-        public static string[] ReadLines(string file) => LogFileReader.ReadLines(file);
-
-        /// <summary>
-        /// Polls the folder's files until one has a line that ends with the text; fails after a few seconds.
-        /// </summary>
-        public static string WaitForFileWithLine(string folder, string end)
-        {
-            for (var stopwatch = Stopwatch.StartNew(); stopwatch.Elapsed < Bounded.Timeout; Thread.Sleep(50))
-            {
-                var file = Directory.GetFiles(folder, "*.txt").FirstOrDefault(x => ReadLines(x).Any(line => line.EndsWith(end, StringComparison.Ordinal)));
-                if (file != null) return file;
-            }
-
-            Assert.Fail("The line did not appear in time: " + end);
-            return null;
-        }
-
         public void Dispose()
         {
             try
@@ -115,7 +98,7 @@ namespace Core.Shared.Utilities.Tests
 
             var lines = files.SelectMany(file =>
             {
-                var fileLines = LogFolders.ReadLines(file);
+                var fileLines = LogFileReader.ReadLines(file);
                 Assert.Equal("Date,Time,Originator,ClassName,Audience,Severity,ProcessId,ThreadId,Message", fileLines[0]);
                 return fileLines.Skip(1);
             }).Select(line => line.Split(',')).ToList();
@@ -144,10 +127,10 @@ namespace Core.Shared.Utilities.Tests
                 log.WriteInfo("held back");
                 // Longer than the commit interval of a second.
                 Thread.Sleep(1500);
-                Assert.DoesNotContain(Directory.GetFiles(folder, "*.txt").SelectMany(LogFolders.ReadLines), line => line.EndsWith("held back"));
+                Assert.DoesNotContain(Directory.GetFiles(folder, "*.txt").SelectMany(LogFileReader.ReadLines), line => line.EndsWith("held back"));
             }
 
-            LogFolders.WaitForFileWithLine(folder, ",held back");
+            LogFileReader.WaitForLineInFile(line => line.EndsWith(",held back", StringComparison.Ordinal), folder);
         }
 
         [Fact]

@@ -23,13 +23,15 @@ namespace Core.Shared.Utilities.Tests
         }
 
         /// <summary>
-        /// Polls the *.txt files in Logging.Folder for a matching line; fails after a few seconds.
+        /// Polls the *.txt files in the folder (Logging.Folder unless given) for a matching line;
+        /// fails after a few seconds.
         /// </summary>
-        public static (string File, string Line) WaitForLineInFile(Func<string, bool> match)
+        public static (string File, string Line) WaitForLineInFile(Func<string, bool> match, string folder = null)
         {
+            folder ??= Logging.Folder;
             for (var stopwatch = Stopwatch.StartNew(); stopwatch.Elapsed < Bounded.Timeout; Thread.Sleep(100))
             {
-                foreach (var file in Directory.Exists(Logging.Folder) ? Directory.GetFiles(Logging.Folder, "*.txt") : new string[0])
+                foreach (var file in Directory.Exists(folder) ? Directory.GetFiles(folder, "*.txt") : new string[0])
                 {
                     var line = ReadLines(file).FirstOrDefault(match);
                     if (line != null) return (file, line);
