@@ -130,6 +130,29 @@ namespace Core.Shared.Utilities.Tests
         }
 
         [Fact]
+        public async Task DebugLogViewerModel_OpenedAgainOnTheSameMonitorAfterTheFirstIsClosed_ReceivesTheDebugOutput()
+        {
+            var cache = new LogModelCache(disposeStack, new DummyIndexedFileCache());
+            var first = new DebugLogViewerModel(disposeStack, "First", new CompositeCounter(), monitor, 65536, false);
+            await Bounded.Await(((ILogViewerModel)first).StartAsync(cache, new LogModelFactory(), new string[0], Path.GetTempPath(), _ => { }));
+            await Bounded.Await(((ILogViewerModel)first).StopAsync());
+            first.Dispose();
+
+            ILogViewerModel second = new DebugLogViewerModel(disposeStack, "Second", new CompositeCounter(), monitor, 65536, false);
+            await Bounded.Await(second.StartAsync(cache, new LogModelFactory(), new string[0], Path.GetTempPath(), _ => { }));
+            WaitUntilMonitoring();
+
+            var models = new List<ILogModel>();
+            for (var stopwatch = Stopwatch.StartNew(); models.Count == 0 && stopwatch.Elapsed < Bounded.Timeout;)
+            {
+                models.AddRange((await second.RefreshAsync(() => false)).LogModels);
+                await Task.Delay(100);
+            }
+
+            Assert.Equal("probe", models.FirstOrDefault()?.Message);
+        }
+
+        [Fact]
         public void DebugEx_WriteBeginWithEnd_ReachesTheMonitorAsABeginAndEndPair()
         {
             monitor.Start();

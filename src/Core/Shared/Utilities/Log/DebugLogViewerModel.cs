@@ -71,6 +71,12 @@ namespace Core.Shared.Utilities.Log
 
         protected override bool Stop()
         {
+            // StopAsync and disposal both stop the viewer; only a started viewer releases the monitor.
+            if (!Started)
+            {
+                return true;
+            }
+
             DisposeStack.DisposeItem(NotificationSubscription);
             DebugMonitor.Stop();
 
