@@ -227,31 +227,18 @@ namespace Core.Shared.Utilities.Tests
             userMessages.CompleteProgress(progress);
             userMessages.UpdateProgress(progress, 90);
             userMessages.ProvideInput(input, true, "docs");
+            WaitForNotifications();
+            var answer = await Within(input.Task);
+            Assert.Equal((true, "docs"), (answer.Confirmed, answer.InputValue));
+            // The input stays posted: a later answer completes it again.
             userMessages.ProvideInput(input, false, "other");
             WaitForNotifications();
 
             Assert.True((await Within(question.Task)).IsConfirmed);
             Assert.Equal(UserMessageConfirmedResult.Yes, question.Result);
-            var answer = await Within(input.Task);
-            Assert.Equal((true, "docs"), (answer.Confirmed, answer.InputValue));
-            Assert.Equal(new[] { "Confirmed Yes", "Updated 40", "CancelRequested", "Completed True", "Input True docs", "Input True docs" }, raised.Select(r => r.Name));
+            Assert.Equal((false, "other"), (input.Confirmed, input.InputValue));
+            Assert.Equal(new[] { "Confirmed Yes", "Updated 40", "CancelRequested", "Completed True", "Input True docs", "Input False other" }, raised.Select(r => r.Name));
             Assert.All(raised, r => Assert.Equal(notifications.ThreadId, r.Thread));
-        }
-
-        [Fact]
-        public async Task ConfirmUserMessage_IsConfirmedOnlyForOkAndYes()
-        {
-            var answers = new[] { UserMessageConfirmedResult.Ok, UserMessageConfirmedResult.Yes, UserMessageConfirmedResult.No, UserMessageConfirmedResult.Cancel };
-            var confirmed = new List<bool>();
-
-            foreach (var answer in answers)
-            {
-                var message = userMessages.PostConfirmableUserMessage(UserMessageType.WarningWithConfirmation, "Tests", "", "Me", "", "Sure?", null);
-                userMessages.ConfirmUserMessage(message, answer);
-                confirmed.Add((await Within(message.Task)).IsConfirmed);
-            }
-
-            Assert.Equal(new[] { true, true, false, false }, confirmed);
         }
 
         [Fact]

@@ -319,8 +319,8 @@ namespace Core.Shared.Utilities.UserMessages
         }
 
         /// <summary>
-        /// The input message is not removed after completion, so it stays in the collection. A
-        /// later call with the same id keeps the first answer and raises InputProvided again.
+        /// The input message is not removed after completion, so it stays in the collection and a
+        /// later call with the same id completes it again.
         /// </summary>
         void IUserMessages.ProvideInput(
             InputUserMessageModel inputUserMessageModel,

@@ -3,8 +3,8 @@ using System.Threading.Tasks;
 namespace Core.Shared.Interfaces.UserMessageService.Models
 {
     /// <summary>
-    /// A message the user answers. Complete stores the first answer and completes Task with this
-    /// model; later calls are ignored. IsConfirmed is true for Ok and Yes.
+    /// A message the user answers. Complete stores the answer and completes Task with this model;
+    /// a later call stores its answer, and Task stays completed. IsConfirmed is true for Ok and Yes.
     /// </summary>
     public class ConfirmableUserMessageModel : UserMessageModel
     {
@@ -18,16 +18,8 @@ namespace Core.Shared.Interfaces.UserMessageService.Models
 
         public void Complete(UserMessageConfirmedResult result)
         {
-            lock (Completion)
-            {
-                if (Completion.Task.IsCompleted)
-                {
-                    return;
-                }
-
-                Result = result;
-                Completion.SetResult(this);
-            }
+            Result = result;
+            Completion.TrySetResult(this);
         }
     }
 }

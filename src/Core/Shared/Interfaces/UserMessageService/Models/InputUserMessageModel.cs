@@ -4,8 +4,8 @@ using System.Threading.Tasks;
 namespace Core.Shared.Interfaces.UserMessageService.Models
 {
     /// <summary>
-    /// A request for a text from the user. Complete stores the first answer (Confirmed and
-    /// InputValue) and completes Task with this model; later calls are ignored.
+    /// A request for a text from the user. Complete stores the answer (Confirmed and InputValue)
+    /// and completes Task with this model; a later call stores its answer, and Task stays completed.
     /// </summary>
     public class InputUserMessageModel : UserMessageModel
     {
@@ -22,17 +22,9 @@ namespace Core.Shared.Interfaces.UserMessageService.Models
 
         public void Complete(bool confirmed, string inputValue)
         {
-            lock (Completion)
-            {
-                if (Completion.Task.IsCompleted)
-                {
-                    return;
-                }
-
-                Confirmed = confirmed;
-                InputValue = inputValue;
-                Completion.SetResult(this);
-            }
+            Confirmed = confirmed;
+            InputValue = inputValue;
+            Completion.TrySetResult(this);
         }
     }
 }
