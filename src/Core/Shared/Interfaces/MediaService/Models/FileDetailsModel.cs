@@ -11,20 +11,20 @@ namespace Core.Shared.Interfaces.MediaService.Models
     {
         private static readonly char[] Separators = ['\\', '/'];
 
-        private string name;
-        private ulong? size;
-        private DateTime? modified;
-        private FileSystemInfo fileSystemInfo;
-        private bool fileSystemInfoRead;
+        private string _name;
+        private ulong? _size;
+        private DateTime? _modified;
+        private FileSystemInfo _fileSystemInfo;
+        private bool _fileSystemInfoRead;
 
         public string Name
         {
-            get => name;
+            get => _name;
             set
             {
-                name = value;
-                fileSystemInfo = null;
-                fileSystemInfoRead = false;
+                _name = value;
+                _fileSystemInfo = null;
+                _fileSystemInfoRead = false;
             }
         }
 
@@ -34,8 +34,8 @@ namespace Core.Shared.Interfaces.MediaService.Models
         /// </summary>
         public ulong Size
         {
-            get => size ?? (IsDirectory || !(GetFileSystemInfo() is FileInfo fileInfo) ? 0 : (ulong)fileInfo.Length);
-            set => size = value;
+            get => _size ?? (IsDirectory || !(GetFileSystemInfo() is FileInfo fileInfo) ? 0 : (ulong)fileInfo.Length);
+            set => _size = value;
         }
 
         /// <summary>
@@ -44,8 +44,8 @@ namespace Core.Shared.Interfaces.MediaService.Models
         /// </summary>
         public DateTime Modified
         {
-            get => modified ?? GetFileSystemInfo()?.LastWriteTime ?? DateTime.MinValue;
-            set => modified = value;
+            get => _modified ?? GetFileSystemInfo()?.LastWriteTime ?? DateTime.MinValue;
+            set => _modified = value;
         }
 
         public virtual bool IsDirectory => false;
@@ -110,15 +110,15 @@ namespace Core.Shared.Interfaces.MediaService.Models
         /// </summary>
         private FileSystemInfo GetFileSystemInfo()
         {
-            if (!fileSystemInfoRead)
+            if (!_fileSystemInfoRead)
             {
-                fileSystemInfoRead = true;
+                _fileSystemInfoRead = true;
                 try
                 {
                     FileSystemInfo info = IsDirectory ? new DirectoryInfo(Name) : new FileInfo(Name);
                     if (info.Exists)
                     {
-                        fileSystemInfo = info;
+                        _fileSystemInfo = info;
                     }
                 }
                 catch (Exception)
@@ -127,7 +127,7 @@ namespace Core.Shared.Interfaces.MediaService.Models
                 }
             }
 
-            return fileSystemInfo;
+            return _fileSystemInfo;
         }
     }
 }
