@@ -5,8 +5,17 @@ namespace Core.Shared.Interfaces.Generics
     /// </summary>
     public interface IIndexedCache
     {
-        IndexedItem Add(byte[] item);
-        byte[] Get(IndexedItem indexedItem);
+        void Clear();
+    }
+
+    /// <summary>
+    /// Stores each distinct value once and hands out a small index for it.
+    /// </summary>
+    public interface IIndexedCache<T>
+    {
+        int Count { get; }
+        int Add(T item);
+        T Get(int index);
         void Clear();
     }
 }
