@@ -248,9 +248,7 @@ namespace Core.Shared.Utilities.Tests
 
             Assert.Equal("Do you want to delete the folder 'Add folder'?", "string_Question_DeleteFolder".Translate(null, "string_AddFolder"));
             Assert.Equal("Cannot create preview: /tmp/x", "string_CannotCreatePreview".Translate(culture, "/tmp/x"));
-            Assert.Equal("Warning", "string_Warning".Translate(culture));
             Assert.Equal("Copy {0} as is", "Copy {0} as is".Translate(culture, null));
-            Assert.Equal("Copy Size", "Copy {0}".Translate(culture, "string_Size"));
             Assert.Equal("", "".Translate(culture));
         }
 

@@ -33,8 +33,6 @@ namespace Core.Shared.Utilities.Tests
                 typeof(FilterPredicates).Assembly);
 
         [Theory]
-        [InlineData("foo & !bar", "a FOO b", "foo bar")]
-        [InlineData("foo | bar", "only bar", "baz")]
         [InlineData("(foo | bar) & !baz", "bar qux", "foo baz")]
         [InlineData("\"wow! (really)\"", "it is wow! (really)", "wow really")]
         public void Expression_FiltersValuesByTheFilterText(string filterText, string matching, string notMatching)

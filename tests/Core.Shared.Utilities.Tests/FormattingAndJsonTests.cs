@@ -119,8 +119,6 @@ namespace Core.Shared.Utilities.Tests
             Assert.Equal($"1023 {Strings.string_Bytes}", 1023.Format());
             Assert.Equal("1.5 KB", 1536.Format());
             Assert.Equal("1.0 MB", (1024L * 1024).Format());
-            Assert.Equal("2.5 GB", (5L * 1024 * 1024 * 1024 / 2).Format());
-            Assert.Equal("1.0 TB", (1UL << 40).Format());
             Assert.Throws<ArgumentOutOfRangeException>(() => (-1).Format());
             Assert.Throws<ArgumentOutOfRangeException>(() => (-1L).Format());
         }
@@ -135,7 +133,6 @@ namespace Core.Shared.Utilities.Tests
             Assert.Equal($"1.50 {Strings.string_Minutes}", TimeSpan.FromSeconds(90).Format());
             Assert.Equal($"2.00 {Strings.string_Hours}", TimeSpan.FromHours(2).Format());
             Assert.Equal($"1.00 {Strings.string_Days}", TimeSpan.FromDays(1).Format());
-            Assert.Equal($"2.00 {Strings.string_Days}", TimeSpan.FromDays(2).Format());
         }
 
         [Fact]

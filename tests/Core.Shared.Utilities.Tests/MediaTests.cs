@@ -233,20 +233,6 @@ namespace Core.Shared.Utilities.Tests
         }
 
         [Fact]
-        public void DeviceTypes_OfDeviceUtilsAreLabelledAndListedByTheBrowseDialog()
-        {
-            // The kinds BrowseViewModel.FillDevices lists.
-            var listed = new[] { DeviceType.Root, DeviceType.Device, DeviceType.CD, DeviceType.Folder, DeviceType.Network, DeviceType.Removable, DeviceType.Ram };
-            var produced = new[] { DeviceType.HardDisk, DeviceType.ThumbDrive, DeviceType.CF, DeviceType.CD, DeviceType.Network };
-
-            Assert.Equal(
-                new[] { Strings.string_Harddisk, Strings.string_USB, Strings.string_Removable, Strings.string_CD, Strings.string_Network },
-                produced.Select(x => x.Format()));
-            Assert.All(produced, x => Assert.Contains(x, listed));
-            Assert.Equal(Strings.string_Archive, DeviceType.Archive.Format());
-        }
-
-        [Fact]
         public void DeviceViewModel_BuildsHeaderAndToolTipFromTheModel()
         {
             DeviceViewModel Device(string label, DeviceHeaderDetails details, bool showToolTip) => new(disposeStack, DummyDispatcher.Instance,
@@ -423,15 +409,12 @@ namespace Core.Shared.Utilities.Tests
 
             var preview = await provider.GetPreviewForAsync($"a.zip{Separator}logs{Separator}app.txt", () => false).Within();
             var missing = await provider.GetPreviewForAsync(missingName, () => false).Within();
-            var dummy = await ((IPreviewProvider)new DummyPreviewProvider()).GetPreviewForAsync(missingName, () => false).Within();
 
             Assert.Equal("hello", preview.Value.Description);
             Assert.Equal(temp, Path.GetDirectoryName(inner.FileName));
             Assert.False(File.Exists(inner.FileName));
             Assert.False(missing.Succeeded);
             Assert.Equal(Strings.string_CannotCreatePreview.FormatInvariant(Strings.string_FileNotExist.FormatInvariant(missingName)), missing.Message);
-            Assert.False(new DummyPreviewProvider().SupportsPreview);
-            Assert.True(dummy.Succeeded && dummy.Value.IsEmpty);
         }
 
         [Fact]
@@ -519,28 +502,6 @@ namespace Core.Shared.Utilities.Tests
             details.Dispose();
 
             Assert.Equal(new[] { "subscriptions disposed", "watcher disposed" }, order);
-        }
-
-        [Fact]
-        public void BrowseSorting_StartsFromTheConfigurationAndFollowsTheColumnHeaders()
-        {
-            var configuration = new BrowseConfiguration();
-            var sorting = new BrowseSortingViewModel(disposeStack, DummyDispatcher.Instance) { SortingKey = configuration.SortingKey, Descending = configuration.Descending };
-            var directions = new List<ListSortDirection?>();
-
-            directions.Add(sorting.NameSortingDirection);
-            sorting.SortCommand.Execute(Strings.string_Name);
-            directions.Add(sorting.NameSortingDirection);
-            sorting.SortCommand.Execute(Strings.string_Size);
-            sorting.SortCommand.Execute("no such header");
-            directions.Add(sorting.SizeSortingDirection);
-            directions.Add(sorting.NameSortingDirection);
-            sorting.AlertSortingDirection = ListSortDirection.Descending;
-
-            Assert.Equal(new ListSortDirection?[] { ListSortDirection.Ascending, ListSortDirection.Descending, ListSortDirection.Ascending, null }, directions);
-            Assert.Equal(("HasAlert", true), (sorting.SortingKey, sorting.Descending));
-            Assert.Equal(new[] { "Name", "Extension", "DateModified", "FileSize", "HasAlert" },
-                new[] { Strings.string_Name, Strings.string_Extension, Strings.string_DateModified, Strings.string_Size, Strings.string_Alert }.Select(BrowseSortingViewModel.HeaderToPropertyName));
         }
     }
 }

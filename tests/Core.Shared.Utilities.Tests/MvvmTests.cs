@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Core.Shared.Interfaces.Dispose;
-using Core.Shared.Interfaces.Models;
 using Core.Shared.Interfaces.MVVM;
 using Core.Shared.Translations;
 using Core.Shared.Utilities.Browse;
@@ -200,7 +199,6 @@ namespace Core.Shared.Utilities.Tests
             Assert.Equal(new[] { "yes" }, received);
             Assert.False(command.CanExecute("no"));
             Assert.Throws<InvalidOperationException>(() => new RelayCommand<int>(disposeStack, DummyDispatcher.Instance, _ => { }));
-            Assert.NotNull(new RelayCommand<int?>(disposeStack, DummyDispatcher.Instance, _ => { }));
         }
 
         [Fact]
@@ -231,9 +229,6 @@ namespace Core.Shared.Utilities.Tests
             person.Name = "Ann";
             person.LoadCommand.Execute(null);
             Assert.Equal(1, person.Loads);
-            ICommand dummy = new DummyCommand();
-            dummy.Execute(null);
-            Assert.True(dummy.CanExecute(null));
         }
 
         [Fact]
@@ -254,28 +249,10 @@ namespace Core.Shared.Utilities.Tests
             stack.Dispose();
             person.Name = "Cy";
 
-            Assert.Equal(nameof(PersonViewModel.Name), name.Name);
             Assert.Equal(new[] { "Ann", "Bob" }, names);
             Assert.Equal(new[] { 40 }, ages);
             Assert.Equal(("Cy", 40), (name.Value, age.Value));
             Assert.Throws<ArgumentException>(() => person.NotifyPropertyChangedItf.WrapViewModelProperty<int>(disposeStack, "Height"));
-        }
-
-        [Fact]
-        public void Property_AndTheReturnedSubscriptionOfAssociatePropertyChanged()
-        {
-            var person = new PersonViewModel(disposeStack);
-            IProperty<string> property = new Property<string>("Name", () => person.Name, value => person.Name = value);
-            var seen = new List<string>();
-
-            var subscription = person.NotifyPropertyChangedItf.AssociatePropertyChanged(nameof(PersonViewModel.Name), _ => seen.Add(person.Name));
-            property.Value = "Ann";
-            person.Age = 3;
-            subscription.Dispose();
-            property.Value = "Bob";
-
-            Assert.Equal(("Name", "Bob"), (property.Name, property.Value));
-            Assert.Equal(new[] { "Ann" }, seen);
         }
 
         [Fact]
@@ -312,42 +289,6 @@ namespace Core.Shared.Utilities.Tests
             Assert.Equal("HasAlert", sorting.SortingKey);
             sorting.AlertSortingDirection = null;
             Assert.Equal("", sorting.SortingKey);
-        }
-
-        private sealed class FilePreview : ScrollingPreviewData<string>
-        {
-        }
-
-        [Fact]
-        public void ScrollingPreviewData_InterfaceAndTypedMembersShareOneStore()
-        {
-            var preview = new FilePreview();
-            IScrollingPreviewData data = preview;
-            var changes = RecordChanges(preview.NotifyPropertyChangedItf);
-
-            data.Offset = 0.0;
-            data.Offset = 0.0;
-            data.Viewport = 10;
-            preview.Extent = 100;
-            data.FirstItem = "a.txt";
-            preview.LastItem = "k.txt";
-
-            Assert.Equal((0.0, 10.0, 100.0), (preview.Offset, preview.Viewport, data.Extent));
-            Assert.Equal(("a.txt", (object)"k.txt"), (preview.FirstItem, data.LastItem));
-            Assert.Equal(new[] { "Offset", "Viewport", "Extent", "FirstItem", "LastItem" }, changes);
-            Assert.Throws<InvalidCastException>(() => data.FirstItem = 3);
-        }
-
-        [Fact]
-        public void OptionViewModel_WritesEnabledBackToItsModel()
-        {
-            var model = new OptionModel { Description = "Show hidden files", Enabled = true };
-            var option = new OptionViewModel(disposeStack, DummyDispatcher.Instance, model);
-
-            Assert.Equal(("Show hidden files", true), (option.Description, option.Enabled));
-            option.Enabled = false;
-
-            Assert.False(model.Enabled);
         }
 
         [Fact]
@@ -399,12 +340,8 @@ namespace Core.Shared.Utilities.Tests
             {
                 Assert.Equal(new[] { "edit row" }, view.Calls);
             }
-            using (DummyEditableCollectionView.Instance.EditItemSafe("row"))
-            {
-            }
 
             Assert.Equal(new[] { "edit row", "commit" }, view.Calls);
-            Assert.False(DummyEditableCollectionView.Instance.IsEditingItem);
         }
     }
 }

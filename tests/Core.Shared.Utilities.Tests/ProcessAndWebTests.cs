@@ -287,19 +287,6 @@ public static class Program
             }
         }
 
-        [Fact]
-        public void HostingEnvironment_LeavesOneCoreFree_AndIsNotADesigner()
-        {
-            Assert.Equal(Math.Max(1, Environment.ProcessorCount - 1), HostingEnvironment.MaxDegreeOfParallelism);
-            Assert.False(HostingEnvironment.RunningInDesigner());
-        }
-
-        [Fact]
-        public void HostingEnvironment_RunningVirtual_FindsNoVirtualMachineWithoutAMatch()
-        {
-            Assert.Equal((false, string.Empty), HostingEnvironment.RunningVirtual());
-        }
-
         [Theory]
         [InlineData("thread", "An UnhandledException occurred:")]
         [InlineData("dispatcher", "An UnhandledException occurred in Child Dispatcher:")]

@@ -1,7 +1,7 @@
 namespace Core.Shared.Interfaces.Generics
 {
     /// <summary>
-    /// Stores byte content and hands out an item to get it back.
+    /// A cache of byte content, which its owner clears.
     /// </summary>
     public interface IIndexedCache
     {
