@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -10,6 +11,7 @@ using Core.Shared.Translations;
 using Core.Shared.Utilities.Browse;
 using Core.Shared.Utilities.Dispatchers;
 using Core.Shared.Utilities.Dispose;
+using Core.Shared.Utilities.MediaService;
 using Core.Shared.Utilities.Models;
 using Core.Shared.Utilities.MVVM;
 using Xunit;
@@ -289,6 +291,17 @@ namespace Core.Shared.Utilities.Tests
             Assert.Equal("HasAlert", sorting.SortingKey);
             sorting.AlertSortingDirection = null;
             Assert.Equal("", sorting.SortingKey);
+        }
+
+        [Fact]
+        public async Task Browser_AShowThatFailsBeforeItsDialogOpensLetsTheNextShowTryAgain()
+        {
+            var ui = new Dispatcher(disposeStack, "UI", "UI Dispatcher");
+            var browser = new Browser(ui, new HeadlessDialogs(ui), new FileRepository(disposeStack, ui), new DummyPreviewProvider(), new BrowseConfiguration());
+            var invalidPath = "logs" + Path.GetInvalidPathChars()[0];
+
+            await Assert.ThrowsAnyAsync<ArgumentException>(() => browser.ShowAsync(invalidPath).Within());
+            await Assert.ThrowsAnyAsync<ArgumentException>(() => browser.ShowAsync(invalidPath).Within());
         }
 
         [Fact]

@@ -348,8 +348,16 @@ public sealed class BrowseItemViewModel : ViewModelBase, Core.Shared.Interfaces.
     public async Task RefreshAsync()
     {
         // This reloads even when the node has already loaded, and replaces the existing children
-        // once the load finishes.
-        await LoadChildrenAsync(GetProperty<ObservableCollectionEx<BrowseItemViewModel>>(false, null, nameof(Children)));
+        // once the load finishes. Children that were never read are created, which starts their
+        // first load.
+        ObservableCollectionEx<BrowseItemViewModel> children = GetProperty<ObservableCollectionEx<BrowseItemViewModel>>(false, null, nameof(Children));
+        if (children == null)
+        {
+            GetChildren();
+            return;
+        }
+
+        await LoadChildrenAsync(children);
     }
 
     /// <summary>
@@ -592,19 +600,21 @@ public sealed class BrowseItemViewModel : ViewModelBase, Core.Shared.Interfaces.
         }
 
         // A fresh source replaces the completed one, so Loaded becomes false until
-        // OnChildrenLoaded completes it.
-        LoadingTaskCompletionSource = new TaskCompletionSource<bool>();
+        // OnChildrenLoaded completes it. Each load completes its own source, so a load that is
+        // replaced by a refresh still releases those awaiting it.
+        TaskCompletionSource<bool> loadingTaskCompletionSource = LoadingTaskCompletionSource = new TaskCompletionSource<bool>();
         Loading = true;
 
         return GetChildrenAsync().ContinueWith(x =>
         {
-            OnChildrenLoaded(children, x);
+            OnChildrenLoaded(children, x, loadingTaskCompletionSource);
         });
     }
 
     private void OnChildrenLoaded(
         ObservableCollectionEx<BrowseItemViewModel> children,
-        Task<ICollection<FileDetailsModel>> x)
+        Task<ICollection<FileDetailsModel>> x,
+        TaskCompletionSource<bool> loadingTaskCompletionSource)
     {
         // The result is applied on the UI thread at background priority, so it does not hold up
         // input or rendering.
@@ -614,8 +624,8 @@ public sealed class BrowseItemViewModel : ViewModelBase, Core.Shared.Interfaces.
             {
                 // A disposed node still completes its loading task, so anyone awaiting it in
                 // SelectDirectoryAsync is not left hanging.
-                LoadingTaskCompletionSource.SetResult(false);
-                Loading = false;
+                loadingTaskCompletionSource.SetResult(false);
+                Loading = !Loaded;
                 return;
             }
 
@@ -645,8 +655,9 @@ public sealed class BrowseItemViewModel : ViewModelBase, Core.Shared.Interfaces.
             children.ClearAndAddRange(items.Select(item =>
                 new BrowseItemViewModel(DisposeStack, UIDispatcher, Dependencies, this, item)));
 
-            LoadingTaskCompletionSource.SetResult(true);
-            Loading = false;
+            loadingTaskCompletionSource.SetResult(true);
+            // A later load that is still running keeps Loading set.
+            Loading = !Loaded;
 
             if (IsExpanded)
             {

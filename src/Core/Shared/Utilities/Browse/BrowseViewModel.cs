@@ -636,7 +636,12 @@ namespace Core.Shared.Utilities.Browse
             var result = await global::Core.Shared.Utilities.Global.GlobalShortcut.LocalUserMessages.PostYesNoAsync((Id, Participants.Me, "string_Question", "string_Question_DeleteFolder"), Selected);
             if (result.IsConfirmed)
             {
-                await FileRepository.DeleteDirectoryAsync(Selected);
+                var deleteResult = await FileRepository.DeleteDirectoryAsync(Selected);
+                if (!deleteResult.Succeeded)
+                {
+                    global::Core.Shared.Utilities.Global.GlobalShortcut.LocalUserMessages.PostWarningWithConfirmation((Participants.Me, Strings.string_Warning, deleteResult.Message));
+                }
+
                 await ((BrowseItemViewModel)SelectedItem.HierarchicalItf.ParentItem).RefreshAsync();
             }
         }

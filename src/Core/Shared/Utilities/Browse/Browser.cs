@@ -4,6 +4,7 @@ using Core.Shared.Interfaces.MediaService;
 using Core.Shared.Interfaces.Models;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 using Core.Shared.Interfaces.MediaService.Models;
 using Core.Shared.Interfaces.MVVM;
@@ -57,7 +58,8 @@ namespace Core.Shared.Utilities.Browse
 		private IEnumerable<CustomButtonModel>? CustomButtons { get; }
 
 		/// <summary>
-		/// Guards against showing twice. It is reset only when the Closed notification is handled.
+		/// Guards against showing twice. It is reset when the Closed notification is handled, or when
+		/// showing fails before a dialog is open.
 		/// </summary>
 		private bool Showing { get; set; }
 
@@ -85,9 +87,18 @@ namespace Core.Shared.Utilities.Browse
 
 			Showing = true;
 
-			var updatedArgs = await ValidatePathAsync((path, title, parentId));
+			try
+			{
+				var updatedArgs = await ValidatePathAsync((path, title, parentId));
 
-			await ShowDialogAsync(updatedArgs);
+				await ShowDialogAsync(updatedArgs);
+			}
+			catch when (Dialog?.Task.IsCompleted != false)
+			{
+				// No dialog is open, so no Closed notification comes to reset Showing.
+				Showing = false;
+				throw;
+			}
 
 			return this;
 		}
@@ -108,6 +119,12 @@ namespace Core.Shared.Utilities.Browse
 		#region Private Methods
 		private async Task<(string path, string? title, string? parentId)> ValidatePathAsync((string path, string? title, string? parentId) args)
 		{
+			// A blank path is kept, so that the root media items are shown.
+			if (args.path.IsNullOrEmpty())
+			{
+				return args;
+			}
+
 			string fullPath = await FileRepository.GetFullPathAsync(args.path);
 
 			// When the full path is empty, the raw path is kept so the directory check below can
@@ -118,13 +135,15 @@ namespace Core.Shared.Utilities.Browse
 				fullPath = args.path;
 			}
 
-			// A file path, or any path that is not an existing directory, falls back to the
-			// repository's CommonApplicationData folder.
+			// A file path shows the file's folder; any other path that is not an existing directory
+			// falls back to the repository's CommonApplicationData folder.
 			if (!await FileRepository.DirectoryExistsAsync(fullPath))
 			{
 				// Root does not exist, perhaps file path is set instead
 				// Current FileSystem root path will be used if no match
-				fullPath = await FileRepository.GetSpecialFolderAsync(Environment.SpecialFolder.CommonApplicationData);
+				fullPath = await FileRepository.FileExistsAsync(fullPath)
+					? Path.GetDirectoryName(fullPath)
+					: await FileRepository.GetSpecialFolderAsync(Environment.SpecialFolder.CommonApplicationData);
 			}
 
 			args.path = fullPath;
@@ -179,14 +198,18 @@ namespace Core.Shared.Utilities.Browse
 			// handler runs.
 			dialog.Hide();
 
-			if (OnDialogResultTask is not null)
+			try
 			{
-				await OnDialogResultTask(context);
+				if (OnDialogResultTask is not null)
+				{
+					await OnDialogResultTask(context);
+				}
 			}
-
-			// If the handler throws, this line is not reached and the dialog stays hidden but
-			// open.
-			dialog.Close();
+			finally
+			{
+				// The dialog is closed even when the handler throws, so Closed still resets Showing.
+				dialog.Close();
+			}
 		}
 
 		private void DialogClosed()

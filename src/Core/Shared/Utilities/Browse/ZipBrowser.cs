@@ -93,6 +93,7 @@ namespace Core.Shared.Utilities.Browse
 					// extracted.
 					if (selectedItems.IsNullOrEmpty())
 					{
+						chooseZipFolders.ClosedAction?.Invoke(context);
 						return;
 					}
 
@@ -148,23 +149,28 @@ namespace Core.Shared.Utilities.Browse
 			// Not in a background operation - so a simple Wait is sufficient
 			IDialog dialog = PleaseWaitViewModel.Show(Dialogs, Strings.string_Extracting, isIndeterminate: true, blockClose: false);
 
-			// Convert the zip file directory selection to a file selection
-			ICollection<FileDetailsModel> selectedItemsFiles = await zipFileRepository.GetFilesFromSelectionAsync(selectedItems);
-
-			List<FileDetailsModel> extractedFiles = [];
-
-			// A folder selection has already been expanded into its files, so each entry here is a
-			// single file.
-			foreach (FileDetailsModel file in selectedItemsFiles)
+			try
 			{
-				// Throw away selected file information, we need location in new repository
-				await ExtractFileAsync(zipFileRepository, file.Name, extractedFiles);
+				// Convert the zip file directory selection to a file selection
+				ICollection<FileDetailsModel> selectedItemsFiles = await zipFileRepository.GetFilesFromSelectionAsync(selectedItems);
+
+				List<FileDetailsModel> extractedFiles = [];
+
+				// A folder selection has already been expanded into its files, so each entry here is a
+				// single file.
+				foreach (FileDetailsModel file in selectedItemsFiles)
+				{
+					// Throw away selected file information, we need location in new repository
+					await ExtractFileAsync(zipFileRepository, file.Name, extractedFiles);
+				}
+
+				return extractedFiles.ToArray();
 			}
-
-			// This line is not reached if the selection lookup or an extraction throws.
-			dialog.Close();
-
-			return extractedFiles.ToArray();
+			finally
+			{
+				// Closed also when the selection lookup or an extraction throws.
+				dialog.Close();
+			}
 		}
 
 		private async Task ExtractFileAsync(IFileRepository zipFileRepository, string fileName, IList<FileDetailsModel> extractedFiles)
