@@ -15,7 +15,7 @@ public static class DispatcherExtensions
         string context = "") =>
     Task.Run(asyncFunction).
         ContinueWith(task1 => dispatcher.PostAsync(() =>
-        continueWith.Invoke(task1.Result), priority, context));
+        continueWith.Invoke(task1.Result), priority, context)).Unwrap();
 
     /// <param name="context">For debugging (logging) purpose, to show context about function or action.</param>
     public static Task<TResult> PostAsync<TResult>(this IDispatcher            dispatcher, 

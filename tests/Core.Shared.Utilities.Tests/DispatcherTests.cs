@@ -75,6 +75,23 @@ namespace Core.Shared.Utilities.Tests
         }
 
         [Fact]
+        public void Revoke_ReleasesAnInvokeWaitingOnARevokedItem()
+        {
+            var ran = false;
+            Bounded.Run(dispatcher.Suspend);
+            var invoke = Task.Run(() => dispatcher.Invoke(() => ran = true, DispatcherPriority.Medium, "revoke"));
+            Thread.Sleep(150);
+
+            dispatcher.Revoke("revoke");
+            var released = invoke.Wait(Bounded.Timeout);
+            Bounded.Run(dispatcher.Resume);
+            Bounded.Run(dispatcher.WaitForIdle);
+
+            Assert.True(released, "The invoke of a revoked item did not return");
+            Assert.False(ran);
+        }
+
+        [Fact]
         public void Post_ReachesAQueueForEveryPriorityName()
         {
             var ran = new List<string>();
@@ -182,6 +199,22 @@ namespace Core.Shared.Utilities.Tests
             Bounded.Wait(continued);
             Assert.Equal(21, value);
             Assert.Equal(dispatcher.ThreadId, continuedOn);
+        }
+
+        [Fact]
+        public async Task RunAsync_EndsAfterTheContinuationAndCarriesTheFunctionsException()
+        {
+            int value = 0;
+            await Bounded.Await(dispatcher.RunAsync(() => 6 * 7, result =>
+            {
+                Thread.Sleep(100);
+                value = result;
+            }));
+            Assert.Equal(42, value);
+
+            var failed = dispatcher.RunAsync<int>(() => throw new InvalidOperationException("boom"), _ => { });
+            await Bounded.Await(failed);
+            Assert.IsType<InvalidOperationException>(failed.Exception?.Flatten().InnerException);
         }
 
         [Fact]

@@ -158,5 +158,11 @@ namespace Core.Shared.Utilities.Tests
             Assert.Equal("no_such_resource", SampleUnit.Unknown.ToLocalizedString());
             Assert.Equal("Plain", SampleUnit.Plain.ToLocalizedString());
         }
+
+        [Fact]
+        public void EnumExtensions_AValueOfNoMemberFallsBackToItsText()
+        {
+            Assert.Equal("7", ((SampleUnit)7).GetDescription());
+        }
     }
 }

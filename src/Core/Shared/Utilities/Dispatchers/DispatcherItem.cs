@@ -49,15 +49,16 @@ namespace Core.Shared.Utilities.Dispatchers
 
         public void Cancel()
         {
-            // Cancelling after the work has run has no effect.
+            // Cancelling after the work has run has no effect; a cancelled item never runs, so its
+            // waiting invoker is released here.
             if (IsCancelled || InvokedEvent is {IsSet: true}) return; // item already invoked
             IsCancelled = true;
+            InvokedEvent?.Set();
         }
 
         public void Invoke()
         {
-            // A cancelled item still leaves InvokedEvent unset, so an invoker waiting on it keeps
-            // waiting.
+            // Cancel has already released an invoker waiting on a cancelled item.
             if (IsCancelled) return;
 
             try

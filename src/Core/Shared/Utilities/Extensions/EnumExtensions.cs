@@ -8,8 +8,8 @@ namespace Core.Shared.Utilities.Extensions {
 		/// Falls back to the member name when no DescriptionAttribute is present.
 		/// </summary>
 		public static string GetDescription(this Enum value) {
-			var attributes = (DescriptionAttribute[])value.GetType().GetField(value.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false);
-			if (attributes.Length == 0)
+			var attributes = (DescriptionAttribute[])value.GetType().GetField(value.ToString())?.GetCustomAttributes(typeof(DescriptionAttribute), false);
+			if (attributes == null || attributes.Length == 0)
 				return value.ToString();
 			return attributes[0].Description;
 		}

@@ -64,7 +64,7 @@ namespace Core.Shared.Utilities.MVVM
         }
 
         /// <summary>
-        /// This cancels any pending run but leaves Deferring as it was.
+        /// This cancels any pending run and clears Deferring.
         /// </summary>
         private void Abort()
         {
@@ -73,6 +73,7 @@ namespace Core.Shared.Utilities.MVVM
                 return;
             }
             Timer.Change(-1, -1);
+            Deferring = false;
         }
 
         TimeSpan? IDeferredAction.DefaultDeferDelay => DefaultDeferDelay;

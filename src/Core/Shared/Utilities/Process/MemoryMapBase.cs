@@ -32,8 +32,7 @@ public abstract class MemoryMapBase : DisposableObjectBase
             throw new ArgumentNullException(nameof(memoryMapName));
         }
 
-        // A bad character at index 0 is not caught, because the check is "> 0".
-        if (memoryMapName.IndexOfAny(Path.GetInvalidPathChars()) > 0)
+        if (memoryMapName.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
         {
             throw new ArgumentException(memoryMapName + " contains invalid characters.");
         }
