@@ -19,9 +19,9 @@ public static class DateTimeExtensions
 
     public static DateTime ToEndOfDay(this DateTime dateTime)
     {
-        // Returned unchanged because adding a day would overflow.
-        if (dateTime == DateTime.MaxValue)
-            return dateTime;
+        // The last representable day ends at MaxValue, because adding a day would overflow.
+        if (dateTime.Date == DateTime.MaxValue.Date)
+            return DateTime.MaxValue;
 
         var startOfNextDay = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day);
         startOfNextDay = startOfNextDay.AddDays (1);

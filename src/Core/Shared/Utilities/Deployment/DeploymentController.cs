@@ -59,6 +59,8 @@ namespace Core.Shared.Utilities.Deployment
         case DeploymentState.Deploying:
         case DeploymentState.Deployed:
         case DeploymentState.DeployFailed:
+        case DeploymentState.UndoingDeployment:
+        case DeploymentState.DeployUndone:
           return;
       }
 

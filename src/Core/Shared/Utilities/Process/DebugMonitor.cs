@@ -213,6 +213,7 @@ public sealed class DebugMonitor : DisposableObjectBase, IDebugMonitor, IDebugMo
     {
         if (!Initialize())
         {
+            Terminate();
             return;
         }
 
@@ -252,8 +253,8 @@ public sealed class DebugMonitor : DisposableObjectBase, IDebugMonitor, IDebugMo
             }
         }
 
-        // Handles are closed on the monitor thread, including after a failed Initialize that
-        // created only some of them.
+        // Handles are closed on the monitor thread; after a failed Initialize that created only
+        // some of them, they are closed above.
         Terminate();
     }
 

@@ -34,6 +34,8 @@ public static class ProcessUtils
     /// </summary>
     public static bool SingleInstanceRunning()
     {
-        return System.Diagnostics.Process.GetProcessesByName(GetProcessName()).Length == 1;
+        System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcessesByName(GetProcessName());
+        System.Array.ForEach(processes, process => process.Dispose());
+        return processes.Length == 1;
     }
 }
