@@ -293,6 +293,23 @@ namespace Core.Shared.Utilities.Tests
         }
 
         [Fact]
+        public async Task ZipFileRepository_TellsArchivesApartByTheirWholeNameAndFolder()
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "old"));
+            var old = WriteZip(Path.Combine("old", "a.zip"), ("logs/c.txt", "c"));
+            var repository = NewZipRepository(WriteZip("a.zip", ("a.txt", "a")), WriteZip("a.zip.zip", ("b.txt", "b")), old);
+            IFavoritesFromFileRepository favorites = new FavoritesFromFileRepository(NewDispatcher("Favorites"), repository, new[] { Favorite("logs", "Logs", null, "logs", ".txt") });
+
+            var devices = await repository.GetDevicesAsync().Within();
+            var longer = await repository.GetFilesAsync("a.zip.zip").Within();
+            var inOld = await favorites.GetFavoriteFilesAsync(old, "Logs").Within();
+
+            Assert.Equal(new[] { "a.zip", "a.zip.zip", old }, devices.Select(x => x.RootPath));
+            Assert.Equal(new[] { "b.txt" }, longer.Value.Select(x => x.ShortName));
+            Assert.Equal(new[] { "c.txt" }, inOld.Select(x => x.ShortName));
+        }
+
+        [Fact]
         public async Task ZipFileRepository_ExtractsAnEntryZipArchiveCannotReadThrough7za()
         {
             // ZipUtils runs 7za.exe from the current directory: a link of that name to the system's 7za.
@@ -368,6 +385,23 @@ namespace Core.Shared.Utilities.Tests
 
             Assert.Equal(new[] { ("All logs", new DateTime(2021, 5, 1)), ("Crashes", new DateTime(2022, 5, 1)) }, directories.Select(x => (x.Name, x.Modified)));
             Assert.Equal(new[] { app, old }, allLogs.Select(x => x.Name).OrderBy(x => x));
+        }
+
+        [Fact]
+        public async Task FavoritesFromFileRepository_InAnArchiveEachFavoriteKeepsItsOwnExclusions()
+        {
+            var zip = WriteZip("a.zip", ("logs/app.txt", "a"), ("logs/error.txt", "e"), ("logs/error-old.txt", "o"));
+            IFavoritesFromFileRepository repository = new FavoritesFromFileRepository(NewDispatcher("Favorites"), NewZipRepository(zip), new[]
+            {
+                Favorite("all", "All logs", "errors", "logs", ".txt"),
+                Favorite("errors", "Errors", "old", "logs", "error*.txt"),
+                Favorite("old", "Old errors", null, "logs", "error-old.txt")
+            });
+
+            await repository.GetFavoritesDirectoriesAsync("a.zip").Within();
+            var errors = await repository.GetFavoriteFilesAsync("a.zip", "Errors").Within();
+
+            Assert.Equal(new[] { "error.txt" }, errors.Select(x => x.ShortName));
         }
 
         [Fact]

@@ -105,6 +105,9 @@ namespace Core.Shared.Utilities.MediaService
                 // AddArchiveFile skip it.
                 if (String.IsNullOrEmpty(rootPath))
                     return default;
+                // A second archive of the same name in another folder goes under its full name.
+                if (Archives.ContainsKey(rootPath))
+                    rootPath = Path.GetFullPath(archiveFileName);
 
                 // The stream goes on the dispose stack rather than into the archive record, so it
                 // stays open for the entries until that stack is disposed, not until the archive
@@ -129,8 +132,6 @@ namespace Core.Shared.Utilities.MediaService
                     }
                 };
 
-                // The key is the bare file name, so two archives with the same name in different
-                // folders collide when added.
                 return ValueTuple.Create(rootPath, archive);
             }
             catch (Exception ex)
@@ -145,8 +146,8 @@ namespace Core.Shared.Utilities.MediaService
             if (args.rootPath == null || args.archive == null)
                 return;
 
-            // Add throws on a key that is already present; Distinct in the constructor only
-            // removes identical full paths.
+            // The key is new: Distinct in the constructor removes identical full paths, and
+            // OpenArchive gives a second archive of the same name its full path.
             Archives.Add(args.rootPath, args.archive);
             // Send priority raises DeviceAdded before other queued work on the notification
             // dispatcher.
@@ -164,9 +165,9 @@ namespace Core.Shared.Utilities.MediaService
         {
             foreach (var kv in Archives)
             {
-                // Prefix match in dictionary order, so with archives "a.zip" and "a.zip2" open, a
-                // path under "a.zip2" can resolve to "a.zip"; the first matching key wins.
-                if (path.StartsWith(kv.Key))
+                // The whole key must start the path, so a path under "a.zip2" never resolves to
+                // "a.zip".
+                if (path == kv.Key || path.StartsWith(kv.Key + Path.DirectorySeparatorChar))
                     return kv.Value;
             }
 

@@ -28,9 +28,9 @@ namespace Core.Shared.Utilities.MediaService
 
 		private static (string cacheKey, string fullPath) GetCacheKey(string favorite, string root, string path)
 		{
-			// Every separator is removed from the root, so "C:\" becomes "C:" before one separator
-			// is added back, giving "C:\logs" for the path "logs".
-			root = root.Replace(Path.DirectorySeparatorChar.ToString(), string.Empty);
+			// Separators at the end of the root are removed, so "C:\" becomes "C:" before one
+			// separator is added back, giving "C:\logs" for the path "logs".
+			root = root.TrimEnd(Path.DirectorySeparatorChar);
 			var fullPath = $"{root}{Path.DirectorySeparatorChar}{path}";
 			// The key is prefixed with the favorite title, because the same path filtered by
 			// another favorite's patterns gives different files.
@@ -40,8 +40,9 @@ namespace Core.Shared.Utilities.MediaService
 		private FileDetailsModel[] GetFiles(string favorite, string root, string path, string[] searchPatterns, string[]? excludedFiles = null)
 		{
 			var (cacheKey, fullPath) = GetCacheKey(favorite, root, path);
+			// The exclusions are part of the key, so a cached result was made with the same ones.
+			cacheKey += "_" + string.Join("|", excludedFiles ?? Array.Empty<string>());
 
-			// A cached result is returned without applying the given exclusions again.
 			if (Cache.ContainsKey(cacheKey))
 			{
 				return Cache[cacheKey];
