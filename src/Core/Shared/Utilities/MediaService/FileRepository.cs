@@ -171,7 +171,7 @@ namespace Core.Shared.Utilities.MediaService
                 WithinInterval = new TimeSpan(0, 0, 1),
                 Condition = @"TargetInstance ISA 'Win32_LogicalDisk' and TargetInstance.DriveType = 5"
             };
-            var watcher = new ManagementEventWatcher(scope, query);
+            var watcher = DisposeStack.Push(new ManagementEventWatcher(scope, query));
             DisposeStack.Push(new DisposableAction(() =>
             {
                 watcher.EventArrived += OnCDInsertedOrRemoved;
@@ -195,7 +195,8 @@ namespace Core.Shared.Utilities.MediaService
         {
             if (!ScanScheduled && !forceScan)
             {
-                if (!Devices.Any(x => (x.Type == DeviceType.RemovableMedia) && !x.MediaPresent))
+                // Devices is read on Dispatcher, the one queue that changes it.
+                if (!Dispatcher.Invoke(() => Devices.Any(x => (x.Type == DeviceType.RemovableMedia) && !x.MediaPresent)))
                 {
                     return;
                 }
